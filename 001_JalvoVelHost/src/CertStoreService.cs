@@ -241,11 +241,12 @@ public static class CertStoreService
     {
         foreach (var (name, value) in ParseRdnParts(dn))
         {
-            // Any of three spellings the formatted name can give this attribute is accepted. Only
-            // the first matching RDN is used.
+            // Any of four spellings the formatted name can give this attribute is accepted (Linux
+            // gives "userId"). Only the first matching RDN is used.
             if (string.Equals(name, $"OID.{UidOid}", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(name, UidOid, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(name, "UID", StringComparison.OrdinalIgnoreCase))
+                || string.Equals(name, "UID", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(name, "userId", StringComparison.OrdinalIgnoreCase))
             {
                 var raw = value.Trim();
                 // VN_CA uid values are often tagged: "MST: <number>" / "CCCD: ..." / "CMND: ...".

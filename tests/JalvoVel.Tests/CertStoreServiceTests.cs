@@ -31,6 +31,7 @@ public class CertStoreServiceTests
 
         Assert.Equal("Nguyen Van A", info.SubjectCN);
         Assert.Equal("JalvoVel Test CA", info.IssuerCN);
+        Assert.Equal("0101234567", info.MstOrCccd);
         Assert.Equal(leaf.Thumbprint.ToUpperInvariant(), info.Thumbprint);
         Assert.Equal(leaf.SerialNumber, info.SerialHex);
         Assert.Equal(new DateTimeOffset(leaf.NotAfter.ToUniversalTime(), TimeSpan.Zero).ToString("O"), info.NotAfter);

@@ -636,7 +636,7 @@ public static class PdfIncrementalSigner
                 break;
 
             case HexToken hex:
-                sb.Append('<').Append(hex.Data).Append('>');
+                sb.Append('<').Append(Convert.ToHexString(hex.Bytes.ToArray())).Append('>');
                 break;
 
             case NumericToken num:

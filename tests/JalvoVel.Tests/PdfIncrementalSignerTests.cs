@@ -1,3 +1,5 @@
+using System.Text;
+using System.Text.RegularExpressions;
 using JalvoVel.Core;
 using UglyToad.PdfPig;
 
@@ -49,5 +51,34 @@ public class PdfIncrementalSignerTests
 
         Assert.Throws<ArgumentOutOfRangeException>(() => Sign(pdf, new SigSlot(1, 50, 50, 200, 80), cert));
         Assert.Throws<ArgumentOutOfRangeException>(() => Sign(pdf, new SigSlot(0, 50, 50, 0, 80), cert));
+    }
+
+    [Fact]
+    public void HexStringsInRewrittenDictionariesStayHex()
+    {
+        string[] objects =
+        [
+            "<< /Type /Catalog /Pages 2 0 R /Lang <656E2D5553> >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] >>",
+        ];
+        var text = new StringBuilder("%PDF-1.7\n");
+        var offsets = new List<int>();
+        for (var i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(text.Length);
+            text.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+
+        var xref = text.Length;
+        text.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        offsets.ForEach(offset => text.Append($"{offset:D10} 00000 n \n"));
+        text.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        var pdf = Encoding.ASCII.GetBytes(text.ToString());
+        using var cert = TestData.Cert("CN=Signer");
+
+        var update = Encoding.ASCII.GetString(Sign(pdf, new SigSlot(0, 50, 50, 200, 80), cert)[pdf.Length..]);
+
+        Assert.Matches(new Regex(@"\n1 0 obj\n<<[^\n]* /Lang <656E2D5553> ", RegexOptions.IgnoreCase), update);
     }
 }

@@ -21,8 +21,8 @@ public class PdfIncrementalSignerTests
         Assert.Equal(pdf, signed[..pdf.Length]);
         Assert.Equal(cert.Thumbprint, TestData.VerifyLastSignature(signed).SignerInfos[0].Certificate!.Thumbprint);
         using var doc = PdfDocument.Open(signed);
-        Assert.Empty(doc.GetPage(1).ExperimentalAccess.GetAnnotations());
-        var widget = Assert.Single(doc.GetPage(2).ExperimentalAccess.GetAnnotations());
+        Assert.Empty(doc.GetPage(1).GetAnnotations());
+        var widget = Assert.Single(doc.GetPage(2).GetAnnotations());
         Assert.Equal(UglyToad.PdfPig.Annotations.AnnotationType.Widget, widget.Type);
         Assert.Equal(50, widget.Rectangle.Left);
         Assert.Equal(250, widget.Rectangle.Right);
@@ -40,7 +40,7 @@ public class PdfIncrementalSignerTests
         using var doc = PdfDocument.Open(twice);
         Assert.True(doc.TryGetForm(out var form));
         Assert.Equal(2, form.Fields.Count);
-        Assert.Equal(2, doc.GetPage(1).ExperimentalAccess.GetAnnotations().Count());
+        Assert.Equal(2, doc.GetPage(1).GetAnnotations().Count());
     }
 
     [Fact]

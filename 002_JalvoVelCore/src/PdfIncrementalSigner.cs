@@ -697,6 +697,12 @@ public static class PdfIncrementalSigner
 
     private static string EscapePdfLiteralString(string value)
     {
+        // Text beyond Latin-1 is written as UTF-16BE with its byte order mark; bytes above 0x7F as octal escapes.
+        if (value.Any(ch => ch > 0xFF))
+        {
+            value = Encoding.Latin1.GetString([0xFE, 0xFF, .. Encoding.BigEndianUnicode.GetBytes(value)]);
+        }
+
         var sb = new StringBuilder(value.Length);
 
         foreach (var ch in value)
@@ -710,7 +716,7 @@ public static class PdfIncrementalSigner
                 case '\n': sb.Append("\\n"); break;
                 default:
                     if (ch < 0x80) sb.Append(ch);
-                    else sb.Append('?');
+                    else sb.Append('\\').Append(Convert.ToString(ch, 8));
                     break;
             }
         }

@@ -85,7 +85,7 @@ public static class PdfIncrementalSigner
         var newImageObjNum = nextObjNum++;
         var newAppearanceObjNum = nextObjNum++;
         var newWidgetObjNum = nextObjNum++;
-        var newAcroFormFieldsObjNum = nextObjNum++;
+        var newAcroFormObjNum = nextObjNum++;
 
         var newSize = nextObjNum;
 
@@ -166,11 +166,11 @@ public static class PdfIncrementalSigner
         });
         WriteAscii(output, "\nendobj\n");
 
-        offsets[newAcroFormFieldsObjNum] = output.Position;
+        offsets[newAcroFormObjNum] = output.Position;
         var newFields = new List<IndirectReferenceToken>(existingAcroFormFields.Count + 1);
         newFields.AddRange(existingAcroFormFields);
         newFields.Add(new IndirectReferenceToken(new IndirectReference(newWidgetObjNum, 0)));
-        WriteAscii(output, $"{newAcroFormFieldsObjNum} 0 obj\n");
+        WriteAscii(output, $"{newAcroFormObjNum} 0 obj\n");
         if (acroFormDict != null)
         {
             WriteModifiedDictionary(output, acroFormDict, new Dictionary<string, string>
@@ -189,7 +189,7 @@ public static class PdfIncrementalSigner
         WriteAscii(output, $"{rootObjNum} 0 obj\n");
         WriteModifiedDictionary(output, catalogDict, new Dictionary<string, string>
         {
-            ["AcroForm"] = $"{newAcroFormFieldsObjNum} 0 R",
+            ["AcroForm"] = $"{newAcroFormObjNum} 0 R",
         });
         WriteAscii(output, "\nendobj\n");
 

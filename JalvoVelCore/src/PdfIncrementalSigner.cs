@@ -52,8 +52,7 @@ public static class PdfIncrementalSigner
             }
 
             var trailer = doc.Structure.Trailer;
-            var rootRef = trailer.Root;
-            rootObjNum = rootRef.ObjectNumber;
+            rootObjNum = trailer.Root.ObjectNumber;
 
             catalogDict = doc.Structure.Catalog.CatalogDictionary;
 
@@ -75,9 +74,8 @@ public static class PdfIncrementalSigner
             }
 
             var maxKeyInXref = doc.Structure.CrossReferenceTable.ObjectOffsets.Keys
-                .Select(k => (long)k.ObjectNumber).DefaultIfEmpty(0).Max();
-            var trailerSize = trailer.Size;
-            nextObjNum = Math.Max(maxKeyInXref + 1, trailerSize);
+                .Select(k => k.ObjectNumber).DefaultIfEmpty(0).Max();
+            nextObjNum = Math.Max(maxKeyInXref + 1, trailer.Size);
             nextObjNum = Math.Max(nextObjNum, Math.Max(rootObjNum, pageObjNum) + 1);
         }
 
@@ -202,9 +200,7 @@ public static class PdfIncrementalSigner
             $"startxref\n{xrefOffset}\n%%EOF\n");
 
         var currentBytes = output.ToArray();
-        var contentsHexEnd = (int)contentsHexEndOffset;
-
-        var newByteRangeEnd = currentBytes.Length - contentsHexEnd;
+        var newByteRangeEnd = currentBytes.Length - (int)contentsHexEndOffset;
         var byteRangeValue = $"[0 {contentsHexStartOffset} {contentsHexEndOffset} {newByteRangeEnd}]";
         if (byteRangeValue.Length > ByteRangePlaceholder.Length)
         {
@@ -494,8 +490,8 @@ public static class PdfIncrementalSigner
             {
                 g.DrawRectangle(pen, border / 2f, border / 2f, imageW - border, imageH - border);
 
-                var scaleX = (float)(imageW / (double)slot.W);
-                var scaleY = (float)(imageH / (double)slot.H);
+                var scaleX = (float)(imageW / slot.W);
+                var scaleY = (float)(imageH / slot.H);
                 g.ScaleTransform(scaleX, scaleY);
 
                 var vnOffset = TimeSpan.FromHours(7);
